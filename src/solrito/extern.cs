@@ -198,7 +198,7 @@ namespace solrito
         /// <summary>
         /// Also used by StringList to report a missing template.
         /// </summary>
-        static logcs.logcs log = new logcs.logcs("EXTJ");
+        static logcs log = new logcs("EXTJ");
 
         public static string f_excel_template;
         public static string f_csv_template;
