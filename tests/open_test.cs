@@ -1,5 +1,4 @@
 using System.Data;
-using System.Data.SQLite;
 using System.IO;
 using solrito;
 using Xunit;
@@ -16,12 +15,7 @@ public class open_test : db_test
 		Assert.NotNull(dbhelp.now_session());
 		Assert.True(sessions.Columns.Contains("unsure"));
 		Assert.True(dbhelp.db_run().Columns.Contains("unsure"));
-		using (SQLiteConnection con = new SQLiteConnection("Data Source=" + Path.Combine(data, "main.db") + ";"))
-		{
-			con.Open();
-			using (SQLiteCommand cmd = new SQLiteCommand("select count(*) from sqlite_master where [name]='count'", con))
-				Assert.Equal(1L, cmd.ExecuteScalar());
-		}
+		Assert.Single(read("main.db", "select * from sqlite_master where [name]='count' and [type]='table'").Rows);
 
 		dbhelp.init(data, template);
 		Assert.Single(dbhelp.db_session().Rows);
