@@ -1,10 +1,10 @@
+// Stand-in for Excel's COM interop: there is no Excel or COM here, so the members
+// that export_flow and export_tj call do their work on ClosedXML instead.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using ClosedXML.Excel;
 
-// Stand-in for Excel's COM interop: there is no Excel or COM here, so the members
-// that export_flow and export_tj call do their work on ClosedXML instead.
 namespace Microsoft.Office.Interop.Excel
 {
 	public enum XlSearchDirection { xlNext }

@@ -1,7 +1,7 @@
-using System;
-
 // Stand-in for HALCON's HTuple (HALCON needs its own runtime and licence):
 // only the int tuples and the subtraction that dbhelp.stop uses.
+using System;
+
 namespace HalconDotNet
 {
 	public class HTuple
