@@ -76,7 +76,7 @@ namespace Microsoft.Office.Interop.Excel
 		{
 			set
 			{
-				if (value && app.active != null)
+				if (value)
 					app.active.ActiveSheet.ws.SheetView.Freeze(SplitRow, SplitColumn);
 			}
 		}
