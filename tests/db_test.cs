@@ -48,9 +48,9 @@ public class db_test : IDisposable
 
 	/// <summary>
 	/// One run from part first: d1 takes each value, d2 1.5 (both pass within [1, 2]).
-	/// Waits until stop's last batch has landed; returns the run's start time.
+	/// Waits until stop's last batch has landed, if asked; returns the run's start time.
 	/// </summary>
-	protected static DateTime run(int first, double[] d1, all_count all, Dictionary<int, view_count> views)
+	protected static DateTime run(int first, double[] d1, all_count all, Dictionary<int, view_count> views, bool wait = true)
 	{
 		DateTime t = DateTime.Now;
 		dbhelp.start(first, dims, t);
@@ -60,6 +60,8 @@ public class db_test : IDisposable
 			dbhelp.add_data(first + i, "d2", 1.5, true);
 		}
 		dbhelp.stop(first + d1.Length - 1, all, views);
+		if (!wait)
+			return t;
 		dbhelp.get_now_run_dim();
 		DateTime deadline = DateTime.Now.AddSeconds(5);
 		while (dbhelp.update_flow().Rows.Count < d1.Length && DateTime.Now < deadline)

@@ -77,5 +77,12 @@ public class stats_test : db_test
 		Assert.Equal(2 / 3.0, rate(t, "d1"), 5);
 		Assert.Equal(1.0, rate(t, "d2"), 5);
 		Assert.Equal(3, dbhelp.update_flow().Rows.Count);
+
+		// reset right after stop: stop's last batch still goes into the archive
+		string second = dbhelp.now_session();
+		run(1, new double[49], new all_count { total = 49, ngx = new[] { 0 }, gdx = new[] { 0 } }, no_views, false);
+		Assert.True(dbhelp.reset());
+		dbhelp.get_other_dim(second, "");
+		Assert.Equal(49, dbhelp.update_flow().Rows.Count);
 	}
 }

@@ -73,6 +73,7 @@ public class dbhelp {
   private static ON_ADD on_add=new ON_ADD(for_add);
   private static List<db_flow> flow_data
     =new List<db_flow>(100);
+  private static List<IAsyncResult> adding=new List<IAsyncResult>(); // 未写完的批次，关闭flow前等待
   public static bool is_now=false;        // 当前浏览的数据是否是当前 current
 
   /// <summary>
@@ -91,7 +92,8 @@ public class dbhelp {
         // A copy is needed because flow_data is cleared right after this and keeps being reused
         // while the async write is still running.
         List<db_flow> l=new List<db_flow>(flow_data);
-        on_add.BeginInvoke(l,null,null);
+        adding.RemoveAll(a=>a.IsCompleted);
+        adding.Add(on_add.BeginInvoke(l,null,null));
         flow_data.Clear();
       }
     }
@@ -198,6 +200,11 @@ public class dbhelp {
   }
 
   private static void close_flow() {
+    // 未写完的批次先写完，不写进关闭的或新的flow
+    lock(flow_data) {
+      foreach(IAsyncResult a in adding) a.AsyncWaitHandle.WaitOne();
+      adding.Clear();
+    }
     if(con_flow!=null) {
       con_flow.Close();
       con_flow.Dispose();
@@ -486,7 +493,7 @@ public class dbhelp {
     lock(flow_data) {
       if(flow_data.Count>0) {
         List<db_flow> l=new List<db_flow>(flow_data);
-        on_add.BeginInvoke(l,null,null);
+        adding.Add(on_add.BeginInvoke(l,null,null));
         flow_data.Clear();
       }
     }
