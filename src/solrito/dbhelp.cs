@@ -258,20 +258,22 @@ public class dbhelp {
     }
     log.debug("DB5");
     // 插入新出现的dim
-    SQLiteTransaction trans=con_flow.BeginTransaction();
-    try {
-      // dims is walked as dynamic, so each element must expose id, unit, vstr, name, min, max,
-      // is_vstr, tool_id and view.
-      foreach(dynamic x in dims) {
-        if(d.ContainsKey(x.id))
-          call_update_dim(x);
-        else
-          call_new_dim(x);
+    lock(con_flow) { // 与for_add的批次同锁，两边的事务不混在一起
+      SQLiteTransaction trans=con_flow.BeginTransaction();
+      try {
+        // dims is walked as dynamic, so each element must expose id, unit, vstr, name, min, max,
+        // is_vstr, tool_id and view.
+        foreach(dynamic x in dims) {
+          if(d.ContainsKey(x.id))
+            call_update_dim(x);
+          else
+            call_new_dim(x);
+        }
+        trans.Commit();
+      }catch(Exception ex) {
+        log.fatal("con_flow start err:"+ex.ToString());
+        trans.Rollback();
       }
-      trans.Commit();
-    }catch(Exception ex) {
-      log.fatal("con_flow start err:"+ex.ToString());
-      trans.Rollback();
     }
     log.debug("DB6");
   }
