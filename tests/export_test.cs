@@ -66,10 +66,20 @@ public class export_test : db_test
 	public void export_error_paths()
 	{
 		dbhelp.get_now_session_dim();
+		string file = Path.Combine(data, "out");
+		// a fill that fails (a pass column of text) leaves the file already there
+		File.WriteAllText(file + ".xlsx", "old");
+		DataTable t = new DataTable();
+		t.Columns.Add("flow");
+		t.Columns.Add("d1");
+		t.Columns.Add("d1_pass");
+		t.Rows.Add("1", "1.5", "OK");
+		Assert.ThrowsAny<TypeLoadException>(() => export_flow.export(false, file, t));
+		Assert.Equal("old", File.ReadAllText(file + ".xlsx"));
+
 		export_flow.f_excel_template = Path.Combine(data, "missing.xlsx");
 		export_tj.f_excel_template = export_flow.f_excel_template;
 		export_tj.f_csv_template = Path.Combine(data, "missing.csv");
-		string file = Path.Combine(data, "out");
 
 		Assert.False(export_flow.export(false, file, new DataTable()));
 		Assert.True(export_tj.export(false, file, new DataTable(), new DataTable(), new DataTable()));

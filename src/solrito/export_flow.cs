@@ -140,10 +140,19 @@ namespace solrito
 				excelApp.ActiveWindow.SplitRow = 1;
 				excelApp.ActiveWindow.FreezePanes = true;
 
-				// Removes an existing file so SaveAs does not stop on an overwrite prompt.
-				if (File.Exists(file_name))
+				// Removes an existing file so SaveAs does not stop on an overwrite prompt, only when
+				// there is a new one to save; a file that cannot be removed fails the export.
+				if (ret && File.Exists(file_name))
 				{
-					File.Delete(file_name);
+					try
+					{
+						File.Delete(file_name);
+					}
+					catch (Exception e)
+					{
+						ret = false;
+						log.fatal("删除旧文件错误：" + e.ToString());
+					}
 				}
 				if (!String.IsNullOrEmpty(pass))
 				{

@@ -160,8 +160,20 @@ namespace solrito
             finally
             {
                 // Any existing file with the target name is removed first, so SaveAs does not stop
-                // on an overwrite prompt.
-                File.Delete(file_name);
+                // on an overwrite prompt; only when there is a new one to save, and a file that
+                // cannot be removed fails the export.
+                if (ok)
+                {
+                    try
+                    {
+                        File.Delete(file_name);
+                    }
+                    catch (Exception err)
+                    {
+                        log.fatal("删除旧文件错误：" + err.ToString());
+                        ok = false;
+                    }
+                }
 
                 // The sheet is protected only when a password has been set; an empty pass leaves
                 // it editable.
