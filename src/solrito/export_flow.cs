@@ -38,7 +38,15 @@ namespace solrito
 		{
 			file_name += ".xlsx";
 
-			Application excelApp = new Application();
+			Application excelApp;
+			try
+			{
+				excelApp = new Application();
+			}
+			catch (COMException)
+			{
+				excelApp = null; // 没有安装excel，类未注册
+			}
 
 			if (excelApp == null)
 			{

@@ -38,7 +38,15 @@ namespace solrito
 
             // The extension is appended here, so callers pass the name without ".xlsx".
             file_name += ".xlsx";
-            Excel.Application app = new Excel.Application();
+            Excel.Application app;
+            try
+            {
+                app = new Excel.Application();
+            }
+            catch (COMException)
+            {
+                app = null; // 没有安装excel，类未注册
+            }
             if (app == null)
             {
                 log.fatal("没有安装excel");
