@@ -67,6 +67,7 @@ namespace solrito
 			catch (Exception e)
 			{
 				log.fatal("打开excel错误：" + e.ToString());
+				excelApp.Quit();
 				return false;
 			}
 

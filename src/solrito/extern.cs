@@ -67,6 +67,7 @@ namespace solrito
             catch (Exception err)
             {
                 log.fatal("打开excel错误：" + err.ToString());
+                app.Quit();
                 return false;
             }
 
