@@ -797,7 +797,7 @@ public class dbhelp {
     if(is_now)
       return query_dataset(sql,con_flow);
     string a=con_flow.ConnectionString.Replace(".db",current_session.Replace(':','.')+".db");
-    if(!File.Exists(con_flow.FileName)) return new DataTable();
+    if(!File.Exists(con_flow.FileName.Replace(".db",current_session.Replace(':','.')+".db"))) return new DataTable();
     using (SQLiteConnection con=new SQLiteConnection(a)) {
       con.Open();
       return query_dataset(sql,con);
