@@ -668,10 +668,10 @@ public class dbhelp {
 
   // 计算flow的使用率
   static float rate_flow(SQLiteConnection con,string dim_id,int flow1,int flow2) {
-    // Only the most recent parts are counted. For flow1 1 and flow2 3000, flow1 becomes 999 and
-    // the divisor becomes 2002.
+    // Only the most recent parts are counted. For flow1 1 and flow2 3000, flow1 becomes 1001 and
+    // the divisor becomes 2000.
     if(flow2-flow1>=FLOW_COUNT)
-      flow1=flow2-FLOW_COUNT-1;
+      flow1=flow2-FLOW_COUNT+1;
     int i=flow2-flow1+1;
     // A result of -1 marks "no statistics", and get_dim_with_rate filters those rows out.
     if(i==0) return -1;
