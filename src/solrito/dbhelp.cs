@@ -886,7 +886,7 @@ public class dbhelp {
     c2.Caption="{rate}";
     // The pass rate is floored to two decimals. For example, 97 good out of 300 gives 32.333 and
     // is shown as 32.33%.
-    double rate=100.0*((int)r["good"])/(int)r["total"];
+    double rate=(int)r["total"]==0?0:100.0*((int)r["good"])/(int)r["total"];
     rate=Math.Floor(rate*100)/100;
     r["rate"]=rate.ToString("F2")+"%";
     int[] gdx=JsonConvert.DeserializeObject<int[]>((string)r["gdx"]);
