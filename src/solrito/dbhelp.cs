@@ -836,8 +836,8 @@ public class dbhelp {
 
   #region "设置尺寸私有min max for harcode"
   public static void min_max(string id,double min,double max) {
-    exec($"update dim set [vmin]={min},[vmax]={max} "+
-       $"where [dim_id]=@p0",con_flow,id);
+    exec($"update dim set [vmin]=@p1,[vmax]=@p2 "+
+       $"where [dim_id]=@p0",con_flow,id,min,max);
   }
   #endregion
   #region "统计结果"
