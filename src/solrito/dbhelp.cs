@@ -72,7 +72,7 @@ public class dbhelp {
   /// </summary>
   private static ON_ADD on_add=new ON_ADD(for_add);
   private static List<db_flow> flow_data
-    =new List<db_flow>(100);
+    =new List<db_flow>(COUNT);
   private static List<IAsyncResult> adding=new List<IAsyncResult>(); // 未写完的批次，关闭flow前等待
   public static bool is_now=false;        // 当前浏览的数据是否是当前 current
 
@@ -590,7 +590,6 @@ public class dbhelp {
 
   public static object[] get_run_time_flow(DateTime dt_start) {
     int i=last_run();
-    object[] od=new object[11];
     if(i==0) return null;
     // This matches runs within one second either side of dt_start, because rtime is stored as text
     // with second resolution.
@@ -600,7 +599,7 @@ public class dbhelp {
       $"select * from run where [rtime] between '{datetime_str.t_str(before)}' "+
       $"and '{datetime_str.t_str(after)}' ",con_main);
     if(l.Count==0) return null;
-    od=l[0];
+    object[] od=l[0];
     if(od[0] is DBNull) return null;
     return od;
   }
@@ -779,12 +778,10 @@ public class dbhelp {
 
   #region "记录'，用于表格"
   public static DataTable db_session() {
-    DataTable od=new DataTable();
     return query_dataset("select * from total",con_main);
   }
 
   public static DataTable db_run() {
-    DataTable od=new DataTable();
     return query_dataset("select * from run",con_main);
   }
   #endregion
