@@ -202,7 +202,6 @@ namespace solrito
 
 			System.Text.StringBuilder sbf = new System.Text.StringBuilder(3145728);
 			System.Text.StringBuilder sb = new System.Text.StringBuilder();
-			sb.Clear();
 			List<DataColumn> cols = new List<DataColumn>();
 			//列名称
 			foreach (DataColumn dc in db_flow.Columns)

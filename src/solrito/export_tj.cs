@@ -86,7 +86,7 @@ namespace solrito
                 {
                     row = db_view.Rows[i];
                     // Rows whose RowError is "1" are skipped without using up a template line.
-                    if ((string)row.RowError == "1")
+                    if (row.RowError == "1")
                         continue;
                     var f = sh.Cells.Find("{view}", Type.Missing, Type.Missing, Type.Missing, Type.Missing, Excel.XlSearchDirection.xlNext, Type.Missing, Type.Missing, Type.Missing);
                     if (f == null)
@@ -131,7 +131,7 @@ namespace solrito
                 for (int i = 0; i < count; i++)
                 {
                     row = db_dim.Rows[i];
-                    if ((string)row.RowError == "1")
+                    if (row.RowError == "1")
                         continue;
                     var f = sh.Cells.Find("{dim}", Type.Missing, Type.Missing, Type.Missing, Type.Missing, Excel.XlSearchDirection.xlNext, Type.Missing, Type.Missing, Type.Missing);
                     if (f == null)
@@ -195,7 +195,7 @@ namespace solrito
                 //保存 把文件名改了，不然强杀进程后下次还能恢复.
                 if (ok)
                     wb.SaveAs(file_name, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Excel.XlSaveAsAccessMode.xlNoChange,
-                        Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing); ;
+                        Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
 
                 // The workbook is closed without saving, which keeps the opened template
                 // unchanged.
