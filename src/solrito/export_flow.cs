@@ -82,9 +82,7 @@ namespace solrito
 				List<DataColumn> cols2 = new List<DataColumn>();
 				string[,] cols = new string[1, cols_normal];
 
-				int col;
-
-				col = 0;
+				int col = 0;
 				foreach (DataColumn dc in db_flow.Columns)
 				{
 					if (dc.Caption.Contains("pass"))

@@ -116,13 +116,13 @@ namespace solrito
                 }
                 // A "{view}" line can still remain, for example when the last row was skipped or
                 // the table was empty; its whole row is removed so no placeholder text is saved.
-                var _f = sh.Cells.Find("{view}", Type.Missing, Type.Missing, Type.Missing, Type.Missing, Excel.XlSearchDirection.xlNext, Type.Missing, Type.Missing, Type.Missing);
-                if (_f != null)
+                var view_left = sh.Cells.Find("{view}", Type.Missing, Type.Missing, Type.Missing, Type.Missing, Excel.XlSearchDirection.xlNext, Type.Missing, Type.Missing, Type.Missing);
+                if (view_left != null)
                 {
-                    string _r = string.Format("{0}:{1}", _f.Row, _f.Row);
-                    var _m = sh.Range[_r, Type.Missing];
-                    _m.Select();
-                    _m.Delete();
+                    string r = string.Format("{0}:{1}", view_left.Row, view_left.Row);
+                    var m = sh.Range[r, Type.Missing];
+                    m.Select();
+                    m.Delete();
                 }
 
                 // Same per-row expansion as the view block, driven by "{dim}" and run after the
@@ -152,10 +152,10 @@ namespace solrito
                         me_tool.write_v(sh, col.Caption, row[col].ToString());
                     }
                 }
-                var f_ = sh.Cells.Find("{dim}", Type.Missing, Type.Missing, Type.Missing, Type.Missing, Excel.XlSearchDirection.xlNext, Type.Missing, Type.Missing, Type.Missing);
-                if (f_ != null)
+                var dim_left = sh.Cells.Find("{dim}", Type.Missing, Type.Missing, Type.Missing, Type.Missing, Excel.XlSearchDirection.xlNext, Type.Missing, Type.Missing, Type.Missing);
+                if (dim_left != null)
                 {
-                    string r = string.Format("{0}:{1}", f_.Row, f_.Row);
+                    string r = string.Format("{0}:{1}", dim_left.Row, dim_left.Row);
                     var m = sh.Range[r, Type.Missing];
                     m.Select();
                     m.Delete();
